@@ -62,6 +62,8 @@ public sealed class MediaSessionReader
         var slash = name.LastIndexOf('\\');
         if (slash >= 0) name = name[(slash + 1)..];
         if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
+        var dot = name.LastIndexOf('.');
+        if (dot >= 0) name = name[(dot + 1)..];
         // An empty app id ends here with no name and is shown as "Unknown".
         return name.Length > 0 ? name : "Unknown";
     }
