@@ -27,12 +27,11 @@ public sealed class TrayApp : ApplicationContext
 
         _ = _menu.Handle; // BeginInvoke from other threads needs the handle
         _menu.Opening += (_, _) => BuildMenu();
-        _audio.DropDownItems.Add("Windows default"); // gives the item its arrow before the first scan
-        _audio.DropDownOpening += (_, _) => { FillAudio(_scanner.Last); _scanner.Request((float)_cfg.PeakThreshold); };
-        // Scans keep coming while the submenu is open, as each one asks for the next.
+        _audio.DropDownOpening += (_, _) => _scanner.Request((float)_cfg.PeakThreshold);
+        // Scans keep coming while the menu is open, as each one asks for the next.
         _scanner.Result = outs => _menu.BeginInvoke(new Action(() =>
         {
-            if (!_audio.DropDown.Visible) return;
+            if (!_menu.Visible) return;
             FillAudio(outs);
             _scanner.Request((float)_cfg.PeakThreshold);
         }));
@@ -70,6 +69,9 @@ public sealed class TrayApp : ApplicationContext
         }
 
         _menu.Items.Add(new ToolStripSeparator());
+        // Filled before the submenu opens, so that it opens at its full size with the last scan.
+        FillAudio(_scanner.Last);
+        _scanner.Request((float)_cfg.PeakThreshold);
         _menu.Items.Add(_audio);
         _menu.Items.Add("Settings", null, (_, _) => ShowSettings());
         _menu.Items.Add(new ToolStripMenuItem("Start with Windows", null, (_, _) => Platform.SetStartup(!Platform.StartsWithWindows()))
@@ -78,18 +80,24 @@ public sealed class TrayApp : ApplicationContext
         _menu.Items.Add("Exit", null, (_, _) => Exit());
     }
 
+    /// <summary>"Windows default", then every output; items are reused so an open submenu keeps its place.</summary>
     void FillAudio(List<OutputInfo> outs)
     {
         var items = _audio.DropDownItems;
-        items.Clear();
-        items.Add(new ToolStripMenuItem("Windows default", null, (_, _) => ChooseOutput(""))
-            { Checked = string.IsNullOrWhiteSpace(_cfg.AirDevice) });
-        foreach (var o in outs)
+        while (items.Count > outs.Count + 1) items.RemoveAt(items.Count - 1);
+        while (items.Count < outs.Count + 1) items.Add(new ToolStripMenuItem("", null, (s, _) => ChooseOutput((string)((ToolStripItem)s).Tag)));
+
+        var chosen = _cfg.AirDevice.Trim();
+        var item = (ToolStripMenuItem)items[0];
+        (item.Text, item.Tag, item.Checked) = ("Windows default", "", chosen.Length == 0);
+        for (int i = 0; i < outs.Count; i++)
         {
-            var text = $"{o.Name}{(o.IsDefault ? " (default)" : "")}   {(o.Peak > 0 ? 20 * Math.Log10(o.Peak) : -99):0} dB"
-                     + (o.Apps.Length > 0 ? "   " + string.Join(", ", o.Apps) : "");
-            items.Add(new ToolStripMenuItem(text, null, (_, _) => ChooseOutput(o.Key))
-                { Checked = !string.IsNullOrWhiteSpace(_cfg.AirDevice) && o.Key.Equals(_cfg.AirDevice, StringComparison.OrdinalIgnoreCase) });
+            var o = outs[i];
+            item = (ToolStripMenuItem)items[i + 1];
+            item.Text = $"{o.Name}{(o.IsDefault ? " (default)" : "")}   {(o.Peak > 0 ? 20 * Math.Log10(o.Peak) : -99):0} dB"
+                      + (o.Apps.Length > 0 ? "   " + string.Join(", ", o.Apps) : "");
+            item.Tag = o.Key;
+            item.Checked = chosen.Length > 0 && o.Key.Equals(chosen, StringComparison.OrdinalIgnoreCase);
         }
     }
 
