@@ -27,7 +27,6 @@ public sealed class TrayApp : ApplicationContext
 
         _ = _menu.Handle; // BeginInvoke from other threads needs the handle
         _menu.Opening += (_, _) => BuildMenu();
-        _audio.DropDownOpening += (_, _) => _scanner.Request((float)_cfg.PeakThreshold);
         // Scans keep coming while the menu is open, as each one asks for the next.
         _scanner.Result = outs => _menu.BeginInvoke(new Action(() =>
         {
