@@ -81,9 +81,7 @@ public sealed class Engine : IDisposable
             {
                 _link = new TcpClient();
                 await _link.ConnectAsync(Cfg.CentralAddress, Cfg.Port);
-                var stream = _link.GetStream();
-                _linkIn = new StreamReader(stream, new UTF8Encoding(false));
-                _linkOut = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+                (_linkIn, _linkOut) = Lines(_link);
                 Log.Info($"Connected to central PC {Cfg.CentralAddress}:{Cfg.Port}");
             }
             await _linkOut!.WriteLineAsync(JsonSerializer.Serialize(new Report { Pc = Cfg.PcName, Sources = LocalSources }));
@@ -99,6 +97,14 @@ public sealed class Engine : IDisposable
             _link?.Close();
             _link = null;
         }
+    }
+
+    /// <summary>Both ends of the link: UTF-8 lines ending in "\n", each sent at once.</summary>
+    static (StreamReader, StreamWriter) Lines(TcpClient client)
+    {
+        var stream = client.GetStream();
+        return (new StreamReader(stream, new UTF8Encoding(false)),
+                new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" });
     }
 
     async Task AcceptAsync(TcpListener listener)
@@ -119,9 +125,7 @@ public sealed class Engine : IDisposable
         string? pc = null;
         try
         {
-            var stream = client.GetStream();
-            var input = new StreamReader(stream, new UTF8Encoding(false));
-            var output = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+            var (input, output) = Lines(client);
             string? line;
             while ((line = await input.ReadLineAsync()) != null)
             {
