@@ -37,9 +37,9 @@ static class Host
     }
 
     /// <summary>One output, the Windows default, where this process sounds at peak.</summary>
-    public static void Sounding(float peak, bool mute = false) => Set(new
+    public static void Sounding(float peak) => Set(new
     {
-        Outputs = new[] { new { Id = "a", Name = "Speakers (Realtek)", Default = true, Peak = peak, Sessions = new[] { new { Pid, Peak = peak, Mute = mute } } } }
+        Outputs = new[] { new { Id = "a", Name = "Speakers (Realtek)", Default = true, Peak = peak, Sessions = new[] { new { Pid, Peak = peak, Mute = false } } } }
     });
 
     public static string NowPlaying(string text)
