@@ -44,8 +44,9 @@ public sealed class AudioSessionManager
 {
     readonly MMDevice _device;
 
-    internal AudioSessionManager(MMDevice device) { _device = device; RefreshSessions(); }
+    internal AudioSessionManager(MMDevice device) { _device = device; }
 
+    /// <summary>As of the last RefreshSessions, which every caller makes first.</summary>
     public SessionCollection Sessions { get; private set; } = null!;
 
     public void RefreshSessions()
