@@ -86,9 +86,10 @@ public sealed class TrayApp : ApplicationContext
         while (items.Count > outs.Count + 1) items.RemoveAt(items.Count - 1);
         while (items.Count < outs.Count + 1) items.Add(new ToolStripMenuItem("", null, (s, _) => ChooseOutput((string)((ToolStripItem)s).Tag)));
 
-        var chosen = _cfg.AirDevice.Trim();
+        // Checked as AudioMonitor chooses: blank follows the Windows default, else part of the output's name.
+        var followsDefault = string.IsNullOrWhiteSpace(_cfg.AirDevice);
         var item = (ToolStripMenuItem)items[0];
-        (item.Text, item.Tag, item.Checked) = ("Windows default", "", chosen.Length == 0);
+        (item.Text, item.Tag, item.Checked) = ("Windows default", "", followsDefault);
         for (int i = 0; i < outs.Count; i++)
         {
             var o = outs[i];
@@ -96,7 +97,7 @@ public sealed class TrayApp : ApplicationContext
             item.Text = $"{o.Name}{(o.IsDefault ? " (default)" : "")}   {(o.Peak > 0 ? 20 * Math.Log10(o.Peak) : -99):0} dB"
                       + (o.Apps.Length > 0 ? "   " + string.Join(", ", o.Apps) : "");
             item.Tag = o.Key;
-            item.Checked = chosen.Length > 0 && o.Key.Equals(chosen, StringComparison.OrdinalIgnoreCase);
+            item.Checked = !followsDefault && o.Name.Contains(_cfg.AirDevice, StringComparison.OrdinalIgnoreCase);
         }
     }
 
