@@ -140,25 +140,17 @@ public class SourceTests
             }
         });
         using var scanner = new OutputScanner();
-        var result = new TaskCompletionSource<List<OutputInfo>>();
-        scanner.Result = outs => result.TrySetResult(outs);
+        List<OutputInfo>? first = null;
+        scanner.Result = outs => first ??= outs;
 
         scanner.Request(0.01f);
-        var got = await result.Task.TimeoutAfter(10);
+        await Host.Until(() => first != null);
+        var got = first!;
 
         Assert.Equal(new[] { "Realtek High Definition Audio", "Virtual Audio Cable" }, got.Select(o => o.Key));
         Assert.Equal(new[] { true, false }, got.Select(o => o.IsDefault));
         Assert.Equal(new[] { Host.ProcessName }, got[0].Apps);
         Assert.Empty(got[1].Apps);
         Assert.Equal(0.6f, got[0].Peak);
-    }
-}
-
-static class TaskTimeout
-{
-    public static async Task<T> TimeoutAfter<T>(this Task<T> task, int seconds)
-    {
-        Assert.True(await Task.WhenAny(task, Task.Delay(seconds * 1000)) == task, "timed out");
-        return await task;
     }
 }
