@@ -105,7 +105,9 @@ public sealed class AudioMonitor : IDisposable
         catch (Exception e)
         {
             Log.Error("Audio: " + e.Message);
-            // An empty list with a MinValue time makes the next poll enumerate at once.
+            // The old wrappers are released; an empty list with a MinValue time makes the next
+            // poll enumerate at once.
+            foreach (var d in _airDevices) d.Dispose();
             _airDevices = new();  // rebuild next poll
             _lastEnumerate = DateTime.MinValue;
         }
