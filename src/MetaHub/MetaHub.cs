@@ -4,10 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace MetaHub;
 
-// ============================================================
-//  REPO                                             shared logic
-// ============================================================
-
 public static class Platform
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
