@@ -77,7 +77,7 @@ public sealed class OutputScanner : IDisposable
     MMDeviceEnumerator? _en;
     List<MMDevice> _devs = new();
     string? _defaultId;
-    DateTime _last = DateTime.MinValue;
+    DateTime _lastEnumerate = DateTime.MinValue;
     readonly Dictionary<uint, string> _pidNames = new();
 
     List<OutputInfo> Scan(float threshold)
@@ -90,7 +90,7 @@ public sealed class OutputScanner : IDisposable
 
             // Device objects stay around between scans; the list and the
             // Windows default are refreshed every three seconds.
-            if ((DateTime.UtcNow - _last).TotalSeconds > 3)
+            if ((DateTime.UtcNow - _lastEnumerate).TotalSeconds > 3)
             {
                 foreach (var d in _devs) d.Dispose();
                 // Active only: unplugged endpoints cannot be opened.
@@ -101,7 +101,7 @@ public sealed class OutputScanner : IDisposable
 
                 // Cleared with the device list so that reused process IDs are renamed.
                 _pidNames.Clear();
-                _last = DateTime.UtcNow;
+                _lastEnumerate = DateTime.UtcNow;
             }
 
             foreach (var dev in _devs)
@@ -140,7 +140,7 @@ public sealed class OutputScanner : IDisposable
         catch (Exception e)
         {
             Log.Error("Output list: " + e.Message);
-            _last = DateTime.MinValue;   // force a fresh enumeration next time
+            _lastEnumerate = DateTime.MinValue;   // force a fresh enumeration next time
         }
 
         return outs;
