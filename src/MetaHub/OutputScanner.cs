@@ -78,7 +78,7 @@ public sealed class OutputScanner : IDisposable
     List<MMDevice> _devs = new();
     string? _defaultId;
     DateTime _lastEnumerate = DateTime.MinValue;
-    readonly Dictionary<uint, string> _pidNames = new();
+    readonly Dictionary<uint, string?> _pidNames = new();
 
     List<OutputInfo> Scan(float threshold)
     {
